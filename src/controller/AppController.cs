@@ -104,7 +104,7 @@ public sealed class AppController
         ApplyHotkeys();
 
         _home = new HomeWindow(_settings);
-        _home.ActionRequested += OnHomeAction;
+        _home.ActionRequested += OnHomeCommand;
         _home.EditRequested += OnEditRequested;
         _home.Closing += (_, e) => { if (!_quitting) { e.Cancel = true; _home.Hide(); } };
 
@@ -893,6 +893,7 @@ public sealed class AppController
             RefreshTrayText();
         }
         TrimHistory();
+        _home.Refresh(neu);
         try { SettingsStore.Save(_cfgPath, _settings); }
         catch (Exception ex) { Log(1, "Erro ao salvar configurações: " + ex.Message); }
         RefreshHome();
