@@ -24,9 +24,10 @@ public static class SettingsStore
     {
         try
         {
-            if (File.Exists(PointerFile))
+            string pointer = PointerFile;
+            if (File.Exists(pointer))
             {
-                string chosen = File.ReadAllText(PointerFile).Trim();
+                string chosen = File.ReadAllText(pointer).Trim();
                 if (chosen.Length > 0) return chosen;
             }
         }
