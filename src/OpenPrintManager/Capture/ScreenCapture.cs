@@ -17,8 +17,7 @@ public static class ScreenCapture
         var vs = System.Windows.Forms.SystemInformation.VirtualScreen;
         using var bmp = new DDrawing.Bitmap(vs.Width, vs.Height, DDrawing.Imaging.PixelFormat.Format32bppArgb);
         using (var g = DDrawing.Graphics.FromImage(bmp))
-            g.CopyFromScreen(vs.Left, vs.Top, 0, 0, vs.Size,
-                DDrawing.CopyPixelOperation.SourceCopy | DDrawing.CopyPixelOperation.CaptureBlt);
+            g.CopyFromScreen(vs.Left, vs.Top, 0, 0, vs.Size, DDrawing.CopyPixelOperation.SourceCopy);
         return new Captured
         {
             Image = ImageUtil.ToBitmapSource(bmp),
