@@ -36,8 +36,9 @@ public static class ImageStore
         return list;
     }
 
-    /// <summary>Catalog entries with existing files, newest first.</summary>
-    public static List<StoredImage> Catalog()
+    /// <summary>Catalog entries with existing files, newest first. With throwOnError an unreadable
+    /// index throws instead of reading as empty, so writers don't save over it.</summary>
+    public static List<StoredImage> Catalog(bool throwOnError = false)
     {
         var map = new List<StoredImage>();
         try
@@ -52,7 +53,7 @@ public static class ImageStore
                 }
             }
         }
-        catch (Exception ex) { SettingsStore.Log(1, 1, "ImageStore.Catalog: " + ex.Message); }
+        catch (Exception ex) { SettingsStore.Log(1, 1, "ImageStore.Catalog: " + ex.Message); if (throwOnError) throw; }
         return map.OrderByDescending(x => x.Created).ToList();
     }
 
@@ -83,15 +84,16 @@ public static class ImageStore
 
     private static string GroupsFile => Path.Combine(Root, "groups.json");
 
-    /// <summary>Named labels for organizing catalog items (color cards, drawings…).</summary>
-    public static List<ImageGroup> Groups()
+    /// <summary>Named labels for organizing catalog items (color cards, drawings…).
+    /// With throwOnError an unreadable file throws instead of reading as empty.</summary>
+    public static List<ImageGroup> Groups(bool throwOnError = false)
     {
         try
         {
             if (File.Exists(GroupsFile))
                 return JsonSerializer.Deserialize<List<ImageGroup>>(File.ReadAllText(GroupsFile)) ?? new();
         }
-        catch (Exception ex) { SettingsStore.Log(1, 1, "ImageStore.Groups: " + ex.Message); }
+        catch (Exception ex) { SettingsStore.Log(1, 1, "ImageStore.Groups: " + ex.Message); if (throwOnError) throw; }
         return new List<ImageGroup>();
     }
 
@@ -103,10 +105,8 @@ public static class ImageStore
 
     public static string AddGroup(string name)
     {
-        var g = Groups();
         var item = new ImageGroup { Id = Guid.NewGuid().ToString("N"), Name = name };
-        g.Add(item);
-        try { SaveGroups(g); }
+        try { var g = Groups(true); g.Add(item); SaveGroups(g); }
         catch (Exception ex) { SettingsStore.Log(1, 1, "ImageStore.AddGroup: " + ex.Message); }
         Changed?.Invoke();
         return item.Id;
@@ -127,8 +127,8 @@ public static class ImageStore
     {
         try
         {
-            var g = Groups(); g.RemoveAll(x => x.Id == id); SaveGroups(g);
-            var map = Catalog();
+            var g = Groups(true); var map = Catalog(true);
+            g.RemoveAll(x => x.Id == id); SaveGroups(g);
             foreach (var i in map.Where(i => i.Group == id)) i.Group = string.Empty;
             SaveIndex(map);
         }
@@ -140,7 +140,7 @@ public static class ImageStore
     {
         try
         {
-            var map = Catalog();
+            var map = Catalog(true);
             var item = map.FirstOrDefault(i => i.Id == imageId); if (item == null) return;
             if (item.Group == groupId) return;
             item.Group = groupId; SaveIndex(map);
@@ -157,7 +157,7 @@ public static class ImageStore
     {
         try
         {
-            var map = Catalog();
+            var map = Catalog(true);
             if (map.Any(c => c.SourceId == recent.Id)) return;
             Directory.CreateDirectory(CatalogDir);
             var id = Guid.NewGuid().ToString("N");
@@ -174,7 +174,7 @@ public static class ImageStore
     {
         try
         {
-            var map = Catalog();
+            var map = Catalog(true);
             Directory.CreateDirectory(CatalogDir);
             var id = Guid.NewGuid().ToString("N");
             var enc = new PngBitmapEncoder();
@@ -191,7 +191,7 @@ public static class ImageStore
     {
         try
         {
-            var map = Catalog(); var item = map.FirstOrDefault(c => c.Id == id); if (item == null) return;
+            var map = Catalog(true); var item = map.FirstOrDefault(c => c.Id == id); if (item == null) return;
             if (item.Title == title) return;
             item.Title = title; SaveIndex(map);
         }
@@ -202,7 +202,7 @@ public static class ImageStore
     {
         try
         {
-            var map = Catalog(); map.RemoveAll(c => c.Id == id); SaveIndex(map);
+            var map = Catalog(true); map.RemoveAll(c => c.Id == id); SaveIndex(map);
             File.Delete(Path.Combine(CatalogDir, id + ".png"));
         }
         catch (Exception ex) { SettingsStore.Log(1, 1, "ImageStore.DeleteCatalog: " + ex.Message); }

@@ -60,4 +60,26 @@ public class ImageStoreTests : AppDataFolder
         Assert.Empty(ImageStore.Groups());
         Assert.Equal(string.Empty, Assert.Single(ImageStore.Catalog()).Group);
     }
+
+    [Fact]
+    public void UnreadableIndexOrGroupsFileIsNotSavedOver()
+    {
+        ImageStore.AddToCatalog(PlaceRecent("a"), "A");
+        string id = Assert.Single(ImageStore.Catalog()).Id;
+        string group = ImageStore.AddGroup("Cores");
+        string dir = Path.Combine(Root, "OpenPrintManager", "images");
+        string index = Path.Combine(dir, "catalog.json"), groups = Path.Combine(dir, "groups.json");
+        string partialIndex = File.ReadAllText(index)[..20], partialGroups = File.ReadAllText(groups)[..20];
+        File.WriteAllText(index, partialIndex);
+        File.WriteAllText(groups, partialGroups);
+
+        ImageStore.AddToCatalog(PlaceRecent("b"), "B");
+        ImageStore.SetGroup(id, group);
+        ImageStore.Rename(id, "Renomeada");
+        ImageStore.AddGroup("Outro");
+        ImageStore.DeleteGroup(group);
+
+        Assert.Equal(partialIndex, File.ReadAllText(index));
+        Assert.Equal(partialGroups, File.ReadAllText(groups));
+    }
 }
