@@ -1615,6 +1615,7 @@ public sealed partial class SnipWindow : Window
         BitmapSource? img = null;
         if (action != SnipAction.Cancel)
         {
+            if (_editingText) CommitText();    // o texto em edição entra na imagem entregue
             img = BuildOutput();
             if (img is null) return;           // seleção vazia — nada a entregar
             Remember();
