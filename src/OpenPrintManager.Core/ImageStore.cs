@@ -53,7 +53,7 @@ public static class ImageStore
                 }
             }
         }
-        catch (Exception ex) { SettingsStore.Log(1, 1, "ImageStore.Catalog: " + ex.Message); if (throwOnError) throw; }
+        catch (Exception ex) when (!throwOnError) { SettingsStore.Log(1, 1, "ImageStore.Catalog: " + ex.Message); }
         return map.OrderByDescending(x => x.Created).ToList();
     }
 
@@ -93,7 +93,7 @@ public static class ImageStore
             if (File.Exists(GroupsFile))
                 return JsonSerializer.Deserialize<List<ImageGroup>>(File.ReadAllText(GroupsFile)) ?? new();
         }
-        catch (Exception ex) { SettingsStore.Log(1, 1, "ImageStore.Groups: " + ex.Message); if (throwOnError) throw; }
+        catch (Exception ex) when (!throwOnError) { SettingsStore.Log(1, 1, "ImageStore.Groups: " + ex.Message); }
         return new List<ImageGroup>();
     }
 
