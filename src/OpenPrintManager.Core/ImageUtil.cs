@@ -106,8 +106,9 @@ public static class ImageUtil
     /// <summary>Quick save into configured folder (or Desktop if empty). Returns the saved path.</summary>
     public static string QuickSave(WImaging.BitmapSource img, Settings st)
     {
-        if (st.PastaSaida.Length > 0) Directory.CreateDirectory(st.PastaSaida);
-        string path = Path.Combine(st.PastaSaida, st.Prefixo + "_" + Timestamp() + "." + ExtOf(st));
+        string dir = st.PastaSaida.Length > 0 ? st.PastaSaida : Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+        Directory.CreateDirectory(dir);
+        string path = Path.Combine(dir, st.Prefixo + "_" + Timestamp() + "." + ExtOf(st));
         WriteImage(img, path, st);
         return path;
     }
