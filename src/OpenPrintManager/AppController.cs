@@ -316,8 +316,8 @@ public sealed class AppController
 
         // linhas básicas (sempre) × completo
         var miCap    = MenuEntry("Recorte",                   Cmd.Capture,      () => _settings.KCaptura);
-        var miIrar   = MenuEntry("Recortar e copiar",         Cmd.CaptureCopy,  () => _settings.KCapturaCopia);
-        var miDel    = MenuEntry("Recorte personalizado",     Cmd.CaptureDelay, () => _settings.KPersonalizado);
+        var miCopy   = MenuEntry("Recortar e copiar",         Cmd.CaptureCopy,  () => _settings.KCapturaCopia);
+        var miDelay  = MenuEntry("Recorte personalizado",     Cmd.CaptureDelay, () => _settings.KPersonalizado);
         var miPaste  = MenuEntry("Colar",                     Cmd.Paste,        () => _settings.KColar);
         var miHide   = MenuEntry("Ocultar/Exibir todas as imagens", Cmd.ToggleHide, () => _settings.KOcultar);
         var miGroup  = MenuEntry("Mudar para outro grupo de imagens", Cmd.NextGroup, () => _settings.KGrupo);
@@ -327,7 +327,7 @@ public sealed class AppController
         var miPrefs  = MenuEntry("Preferências...",           Cmd.Prefs);
         var miHelp   = MenuEntry("Ajuda",                     Cmd.Help);
         var miUpd    = MenuEntry("Verificar por atualizações...", Cmd.Update);
-        var miRe     = MenuEntry("Reiniciar",                 Cmd.Restart);
+        var miRestart = MenuEntry("Reiniciar",                Cmd.Restart);
         var miQuit   = MenuEntry("Fechar",                    Cmd.Quit);
 
         var miImgs = new ToolStripMenuItem("Imagens");
@@ -335,7 +335,7 @@ public sealed class AppController
         miImgs.DropDownItems.Add(MenuEntry("Fechar todas as imagens", Cmd.CloseAllPins));
 
         menu.Items.Add(miCap);
-        if (full) { menu.Items.Add(miIrar); menu.Items.Add(miDel); }
+        if (full) { menu.Items.Add(miCopy); menu.Items.Add(miDelay); }
         menu.Items.Add(miPaste);
         if (full)
         {
@@ -349,7 +349,7 @@ public sealed class AppController
         menu.Items.Add(miPrefs);
         if (full) { menu.Items.Add(miHelp); menu.Items.Add(miUpd); }
         menu.Items.Add(new ToolStripSeparator());
-        if (full) menu.Items.Add(miRe);
+        if (full) menu.Items.Add(miRestart);
         menu.Items.Add(miQuit);
         _menu = menu;
 
@@ -398,9 +398,9 @@ public sealed class AppController
     {
         if (!Hotkeys.TryParse(s, out var mods, out var vk)) return 0;
         Keys k = (Keys)vk;
-        if ((mods & 1u) != 0) k |= Keys.Alt;
-        if ((mods & 2u) != 0) k |= Keys.Control;
-        if ((mods & 4u) != 0) k |= Keys.Shift;
+        if ((mods & Hotkeys.ModAlt) != 0) k |= Keys.Alt;
+        if ((mods & Hotkeys.ModControl) != 0) k |= Keys.Control;
+        if ((mods & Hotkeys.ModShift) != 0) k |= Keys.Shift;
         return k;
     }
 
@@ -684,7 +684,7 @@ public sealed class AppController
     {
         _hidden = false;
         var pin = new PinWindow(img, _settings, pos, _group);
-        pin.Closed2 += OnPinClosed;
+        pin.PinClosed += OnPinClosed;
         _pins.Add(pin);
         UpdatePinVisibility();
         RefreshHome();
@@ -919,7 +919,7 @@ public sealed class AppController
         _quitting = true;
         foreach (var pin in _pins.ToList())
         {
-            pin.Closed2 -= OnPinClosed;
+            pin.PinClosed -= OnPinClosed;
             pin.Close();
         }
         _pins.Clear();

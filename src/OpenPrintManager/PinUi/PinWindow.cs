@@ -15,7 +15,7 @@ namespace OpenPrintManager.PinUi;
 /// </summary>
 public sealed class PinWindow : Window
 {
-    private const double Off = 8;                     // margin reserved for the drop shadow
+    private const double ShadowMargin = 8;            // margin reserved for the drop shadow
     private const double MinSidePx = 20;              // smallest allowed image side
     private const double MinScale = 0.1;
     private const double MaxScale = 8.0;
@@ -32,7 +32,7 @@ public sealed class PinWindow : Window
     public BitmapSource Image => _image;
 
     /// <summary>Fired when the window closes; lets the manager drop the last reference.</summary>
-    public event Action<PinWindow>? Closed2;
+    public event Action<PinWindow>? PinClosed;
 
     public int Group { get; }
 
@@ -54,7 +54,7 @@ public sealed class PinWindow : Window
         _view = new Image { Stretch = Stretch.Fill, Source = _image };
         var frame = new System.Windows.Controls.Border
         {
-            Margin = new Thickness(Off - 1),
+            Margin = new Thickness(ShadowMargin - 1),
             BorderThickness = new Thickness(1),
             BorderBrush = new SolidColorBrush(Color.FromArgb(160, 0, 120, 255)),
             Child = _view,
@@ -70,8 +70,8 @@ public sealed class PinWindow : Window
         if (pos.HasValue)
         {
             WindowStartupLocation = WindowStartupLocation.Manual;
-            Left = pos.Value.X - Off;
-            Top = pos.Value.Y - Off;
+            Left = pos.Value.X - ShadowMargin;
+            Top = pos.Value.Y - ShadowMargin;
         }
         else
         {
@@ -106,7 +106,7 @@ public sealed class PinWindow : Window
     protected override void OnClosed(EventArgs e)
     {
         base.OnClosed(e);
-        Closed2?.Invoke(this);
+        PinClosed?.Invoke(this);
     }
 
     private void OnLeftDown(object sender, MouseButtonEventArgs e)
@@ -197,8 +197,8 @@ public sealed class PinWindow : Window
         RenderOptions.SetBitmapScalingMode(_view, _scale >= 1 ? BitmapScalingMode.NearestNeighbor : BitmapScalingMode.HighQuality);
         _view.Width = w;
         _view.Height = h;
-        Width = w + Off * 2;
-        Height = h + Off * 2;
+        Width = w + ShadowMargin * 2;
+        Height = h + ShadowMargin * 2;
     }
 
     private void CopyImage()
