@@ -474,7 +474,7 @@ public static class ShapeRenderer
         ArrowStyle.Taper => 10 + w * 3,    // mesma cabeça da Big; a cauda afunilada é desenhada separada
         ArrowStyle.Numbered => 10 + w * 3, // cabeça da Big
         ArrowStyle.Outline => 8 + w * 2.4, // vazada, mas da mesma ordem de grandeza
-        _ => 6 + w * 2,                    // Single / Double / Origin
+        _ => 6 + w * 2,                    // Head / Double / Origin
     };
 
     static double MeiaCabeca(ArrowStyle st, double comp) => st switch

@@ -165,20 +165,20 @@ public static class ImageUtil
         var nums = new float[3];
         for (int i = 0; i < 3; i++)
             if (!float.TryParse(parts[i], NumberStyles.Float, CultureInfo.InvariantCulture, out nums[i])) return false;
-        bool allUnit = true, anyFlt = false, allInt = true, anyInt = true;
+        bool allUnit = true, anyFlt = false, allByte = true, allWhole = true;
         for (int i = 0; i < 3; i++)
         {
             if (nums[i] < 0f || nums[i] > 1f) allUnit = false;
             if (nums[i] != MathF.Truncate(nums[i])) anyFlt = true;
-            if (nums[i] < 0f || nums[i] > 255f) allInt = false;
-            if (nums[i] != MathF.Truncate(nums[i])) anyInt = false;
+            if (nums[i] < 0f || nums[i] > 255f) allByte = false;
+            if (nums[i] != MathF.Truncate(nums[i])) allWhole = false;
         }
         if (allUnit && anyFlt)
         {
             color = WMedia.Color.FromRgb((byte)(nums[0] * 255), (byte)(nums[1] * 255), (byte)(nums[2] * 255));
             return true;
         }
-        if (allInt && anyInt)
+        if (allByte && allWhole)
         {
             color = WMedia.Color.FromRgb((byte)nums[0], (byte)nums[1], (byte)nums[2]);
             return true;

@@ -1036,36 +1036,36 @@ public sealed partial class SnipWindow : Window
         var selR = sel.Right / s;
         var selB = sel.Bottom / s;
         var bar = Toolbar.DesiredSize;
-        var busyVisible = OptionsBar.Visibility == Visibility.Visible;
-        var busy = busyVisible ? OptionsBar.DesiredSize : new Size(0, 0);
-        var groupH = bar.Height + (busyVisible ? 4 + busy.Height : 0);
-        double top, busyTop;
+        var optionsVisible = OptionsBar.Visibility == Visibility.Visible;
+        var options = optionsVisible ? OptionsBar.DesiredSize : new Size(0, 0);
+        var groupH = bar.Height + (optionsVisible ? 4 + options.Height : 0);
+        double top, optionsTop;
         if (selB + 6 + groupH <= ViewH)              // abaixo da área
         {
             top = selB + 6;
-            busyTop = top + bar.Height + 4;
+            optionsTop = top + bar.Height + 4;
         }
         else if (selTop - 6 - groupH >= 0)           // acima da área, opções por cima da barra
         {
             top = selTop - 6 - bar.Height;
-            busyTop = top - 4 - busy.Height;
+            optionsTop = top - 4 - options.Height;
         }
         else                                         // dentro da área, junto à borda de baixo
         {
             top = selB - 6 - bar.Height;
-            busyTop = top + bar.Height + 4;
-            if (busyVisible && busyTop + busy.Height > ViewH) busyTop = top - 4 - busy.Height;
+            optionsTop = top + bar.Height + 4;
+            if (optionsVisible && optionsTop + options.Height > ViewH) optionsTop = top - 4 - options.Height;
         }
 
         // Alinhadas pela borda direita da área, sem sair da tela.
         var groupL = Math.Clamp(selR - bar.Width, 2, Math.Max(2, ViewW - bar.Width - 2));
-        var alignL = Math.Clamp(groupL, 2, Math.Max(2, ViewW - busy.Width - 2));
+        var alignL = Math.Clamp(groupL, 2, Math.Max(2, ViewW - options.Width - 2));
         top = Math.Clamp(top, 2, Math.Max(2, ViewH - bar.Height - 2));
-        busyTop = Math.Clamp(busyTop, 2, Math.Max(2, ViewH - busy.Height - 2));
+        optionsTop = Math.Clamp(optionsTop, 2, Math.Max(2, ViewH - options.Height - 2));
         Canvas.SetLeft(Toolbar, groupL);
         Canvas.SetTop(Toolbar, top);
         Canvas.SetLeft(OptionsBar, alignL);
-        Canvas.SetTop(OptionsBar, busyTop);
+        Canvas.SetTop(OptionsBar, optionsTop);
     }
 
     // ------------------------------------------------------------------- lupa
@@ -1379,8 +1379,8 @@ public sealed partial class SnipWindow : Window
             var ox = _edPos0.X / _scale;
             var oy = _edPos0.Y / _scale;
             var d0 = Math.Max(20, _edStart.X - ox + (_edStart.Y - oy));
-            var raio = (p.X - ox + (p.Y - oy)) / d0;
-            _textSize = Math.Clamp(Math.Round(_edSize0 * raio), 8, 200);
+            var fator = (p.X - ox + (p.Y - oy)) / d0;
+            _textSize = Math.Clamp(Math.Round(_edSize0 * fator), 8, 200);
             _textInit = true;
             SyncSizeCombo();
             _textInit = false;
@@ -1763,13 +1763,13 @@ public sealed partial class SnipWindow : Window
                         Commit(cur);
                 }
             }
-            var fw = _dragStart is not null;
+            var newArea = _dragStart is not null;
             _dragStart = null;
             _moving = false;
             _handle = -1;
             if (_sel is Rect hr && (hr.Width < 3 || hr.Height < 3))
                 _sel = null;                    // clique simples, sem arrasto
-            if (_sel is not null && fw && dragged && _autoCopy)
+            if (_sel is not null && newArea && dragged && _autoCopy)
             {
                 Finish(SnipAction.Copy);
                 return;
