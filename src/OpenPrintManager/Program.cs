@@ -12,8 +12,6 @@ public static class Program
     {
         var bmp = new byte[560 * 320 * 4];
         Array.Fill(bmp, (byte)0xFF);
-        var src = System.Windows.Media.Imaging.BitmapSource.Create(560, 320, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, bmp, 560 * 4);
-        var shapes = new List<Annotation.Shape>();
         // fundo xadrez para o mosaico e o desfoque terem o que esconder
         for (int y = 0; y < 320; y++)
             for (int x = 0; x < 560; x++)
@@ -24,8 +22,8 @@ public static class Program
                 bmp[o + 1] = (byte)(dark ? 160 : 230);  // G
                 bmp[o + 2] = (byte)(dark ? 220 : 60);   // R
             }
-        var src2 = System.Windows.Media.Imaging.BitmapSource.Create(560, 320, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, bmp, 560 * 4);
-        shapes = [new Annotation.Shape { Kind = Annotation.ShapeKind.Mosaic, Level = 14,
+        var src = System.Windows.Media.Imaging.BitmapSource.Create(560, 320, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, bmp, 560 * 4);
+        List<Annotation.Shape> shapes = [new Annotation.Shape { Kind = Annotation.ShapeKind.Mosaic, Level = 14,
             Pts = [new Point(20, 20), new Point(170, 120)] },
           new Annotation.Shape { Kind = Annotation.ShapeKind.Mosaic, Level = 6, Blur = true,
             Pts = [new Point(200, 20), new Point(350, 120)] }];
@@ -42,7 +40,7 @@ public static class Program
         A(Annotation.ArrowStyle.Wedge, 260, 140, 450, 30, "");
         A(Annotation.ArrowStyle.Numbered, 50, 290, 220, 190, "1");
         A(Annotation.ArrowStyle.Numbered, 280, 190, 450, 290, "12");
-        var rendered = Annotation.ShapeRenderer.Render(src2, shapes);
+        var rendered = Annotation.ShapeRenderer.Render(src, shapes);
         var enc = new System.Windows.Media.Imaging.PngBitmapEncoder();
         enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(rendered));
         using var fs = File.Create(path);

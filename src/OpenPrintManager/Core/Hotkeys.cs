@@ -64,8 +64,6 @@ public static class Hotkeys
         vk = 0;
         if (p.Length == 0) return false;
         if (Named.TryGetValue(p, out vk)) return true;
-        vk = 0;
-        int n;
         if (p.Length == 1)
         {
             char c = p[0];
@@ -82,7 +80,7 @@ public static class Hotkeys
             vk = 0x60u + (uint)(p[6] - '0');
             return true;
         }
-        if (p[0] == 'f' && int.TryParse(p[1..], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out n) && n is >= 1 and <= 24)
+        if (p[0] == 'f' && int.TryParse(p[1..], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out int n) && n is >= 1 and <= 24)
         {
             vk = 0x70u + (uint)(n - 1);
             return true;

@@ -235,10 +235,7 @@ public sealed class PinWindow : Window
         menu.Items.Add(new Separator());
         var opacity = new MenuItem { Header = "Opacidade" };
         foreach (int percent in new[] { 100, 80, 60, 40, 20 })
-        {
-            int value = percent;
-            opacity.Items.Add(Item(value + "%", null, () => SetOpacity(value / 100.0)));
-        }
+            opacity.Items.Add(Item(percent + "%", null, () => SetOpacity(percent / 100.0)));
         menu.Items.Add(opacity);
         menu.Items.Add(Item("Redefinir tamanho e opacidade", null, ResetView));
         menu.Items.Add(new Separator());

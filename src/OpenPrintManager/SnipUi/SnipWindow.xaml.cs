@@ -199,9 +199,8 @@ public sealed partial class SnipWindow : Window
         var sw = (Style)FindResource("Swatch");
         var cores = new List<Color>(ExtPalette);
         foreach (var c in ExtPalette) cores.Add(Lighten(c, 0.55));
-        foreach (var c0 in cores)
+        foreach (var c in cores)
         {
-            var c = c0;
             var b = new Button { Style = sw, Background = Frozen(c) };
             b.Click += (_, _) =>
             {
@@ -216,11 +215,10 @@ public sealed partial class SnipWindow : Window
         var iconBtn = (Style)FindResource("IconBtn");
         foreach (var ls in LineModels)
         {
-            var model = ls;
             var b = new Button { Style = iconBtn, Width = 46, Height = 28, ToolTip = NomeModelo(ls), Content = MakeIcon(ls) };
             b.Click += (_, _) =>
             {
-                _lineStyle = model;
+                _lineStyle = ls;
                 ArrowList.Visibility = Visibility.Collapsed;
                 UpdateOverlay();
             };
@@ -1724,7 +1722,6 @@ public sealed partial class SnipWindow : Window
             if (cur.Kind is ShapeKind.Pen or ShapeKind.Highlight)
                 cur.Pts.Add(p);
             else if (cur.Pts.Count > 1) cur.Pts[1] = p;
-            _current = cur;
             Layer.SetPreview(cur, _base);
         }
         else if (_moving && _sel is not null)
@@ -1851,10 +1848,9 @@ public sealed partial class SnipWindow : Window
         var sw = (Style)FindResource("Swatch");
         foreach (var (nome, col) in TmColors)
         {
-            var c = col;
-            var b = new Button { Style = sw, Background = Frozen(c), Width = 22, Height = 22, Margin = new Thickness(2, 0, 2, 0), ToolTip = nome };
-            b.Click += (_, _) => { _tmColor = c; UpdateOverlay(); };
-            _tmSwatches.Add((b, c));
+            var b = new Button { Style = sw, Background = Frozen(col), Width = 22, Height = 22, Margin = new Thickness(2, 0, 2, 0), ToolTip = nome };
+            b.Click += (_, _) => { _tmColor = col; UpdateOverlay(); };
+            _tmSwatches.Add((b, col));
             TmPart.Children.Add(b);
         }
     }
