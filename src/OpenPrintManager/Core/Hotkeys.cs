@@ -5,7 +5,7 @@ namespace OpenPrintManager.Core;
 
 /// <summary>
 /// Parses a hotkey string such as "Print", "Ctrl+Shift+A", "Alt+Q" into the
-/// RegisterHotKey arguments (spec §6.1.2, §16.20).
+/// RegisterHotKey arguments.
 /// </summary>
 public static class Hotkeys
 {

@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 namespace OpenPrintManager.Core;
 
 /// <summary>
-/// One captured image kept in the clipboard history (spec §16.26.3).
+/// One image of the recent list or of the catalog.
 /// </summary>
 public sealed class StoredImage
 {
@@ -16,10 +16,10 @@ public sealed class StoredImage
 
     public DateTime Created { get; set; } = DateTime.Now;
 
-    /// <summary>Secondary id grouping derived items with their source (actions/trim).</summary>
+    /// <summary>Id of the recent image a catalog item was copied from.</summary>
     public string SourceId { get; set; } = string.Empty;
 
-    /// <summary>Group the image belongs to; empty means the default group (spec §6.1.5).</summary>
+    /// <summary>Group the image belongs to; empty means the default group.</summary>
     public string Group { get; set; } = string.Empty;
 
     /// <summary>Full path of the image on disk; not serialized.</summary>
@@ -28,7 +28,7 @@ public sealed class StoredImage
 }
 
 /// <summary>
-/// A user-facing group of images (spec §6.1.5; legacy §8.38).
+/// A user-facing group of images.
 /// </summary>
 public sealed class ImageGroup
 {

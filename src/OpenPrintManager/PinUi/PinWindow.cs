@@ -8,7 +8,7 @@ using OpenPrintManager.Core;
 namespace OpenPrintManager.PinUi;
 
 /// <summary>
-/// Always-on-top frameless window showing one captured image (spec §16.12/§16.13).
+/// Always-on-top frameless window showing one captured image.
 /// Direction: drag moves; double-click closes if the setting is on; middle click
 /// resets size and opacity; wheel zooms (floored so the image does not vanish);
 /// Ctrl+wheel changes opacity; rotate / mirror reshape the window.
@@ -87,7 +87,7 @@ public sealed class PinWindow : Window
     }
 
     /// <summary>
-    /// Applies the active group's visibility (spec §6.1.5): the pin shows only when its
+    /// Applies the active group's visibility: the pin shows only when its
     /// group equals the active one. Hiding keeps the window — the image stays unless the
     /// user closes it; switching back re-shows it in the same place.
     /// </summary>
@@ -185,7 +185,7 @@ public sealed class PinWindow : Window
 
     /// <summary>
     /// Sizes the window to the image at its actual resolution scaled by _scale, so zoom
-    /// enlarges real pixels (spec §6.3.4), plus the margin reserved for the shadow.
+    /// enlarges real pixels, plus the margin reserved for the shadow.
     /// </summary>
     private void ApplySize()
     {
