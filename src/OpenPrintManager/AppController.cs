@@ -24,7 +24,6 @@ using Color = System.Windows.Media.Color;
 using Point = System.Windows.Point;
 using Size = System.Drawing.Size;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
-using Sel = System.ValueTuple<System.Windows.Point, System.Windows.Point>;
 
 namespace OpenPrintManager;
 
@@ -633,10 +632,10 @@ public sealed class AppController
     private Point? SnipPosition()
     {
         if (_cap is null || _hist.Count <= _histBefore) return null;
-        Sel sel = _hist[^1].Sel;
+        var sel = _hist[^1].Sel;
         double dpi = DpiScale();
-        double x = _cap.OriginX + Math.Min(sel.Item1.X, sel.Item2.X);
-        double y = _cap.OriginY + Math.Min(sel.Item1.Y, sel.Item2.Y);
+        double x = _cap.OriginX + Math.Min(sel.A.X, sel.B.X);
+        double y = _cap.OriginY + Math.Min(sel.A.Y, sel.B.Y);
         return new Point(x / dpi, y / dpi);
     }
 

@@ -89,7 +89,7 @@ namespace OpenPrintManager.Views
         private void BuildGroupBar(List<ImageGroup> groups, List<StoredImage> all)
         {
             GroupBar.Children.Clear();
-            GroupBar.Children.Add(MakeChip(string.Empty, "Geral", all.Count(i => i.Group.Length == 0)));
+            GroupBar.Children.Add(MakeChip(string.Empty, ImageStore.DefaultGroupName, all.Count(i => i.Group.Length == 0)));
             foreach (var g in groups)
                 GroupBar.Children.Add(MakeChip(g.Id, g.Name, all.Count(i => i.Group == g.Id)));
 
