@@ -40,7 +40,7 @@ public static class ImageStore
     /// index throws instead of reading as empty, so writers don't save over it.</summary>
     public static List<StoredImage> Catalog(bool throwOnError = false)
     {
-        var map = new List<StoredImage>();
+        var entries = new List<StoredImage>();
         try
         {
             if (File.Exists(IndexFile))
@@ -49,12 +49,12 @@ public static class ImageStore
                 foreach (var i in items)
                 {
                     i.Path = Path.Combine(CatalogDir, i.Id + ".png");
-                    if (File.Exists(i.Path)) map.Add(i);
+                    if (File.Exists(i.Path)) entries.Add(i);
                 }
             }
         }
         catch (Exception ex) when (!throwOnError) { SettingsStore.Log(1, 1, "ImageStore.Catalog: " + ex.Message); }
-        return map.OrderByDescending(x => x.Created).ToList();
+        return entries.OrderByDescending(x => x.Created).ToList();
     }
 
     private static void SaveIndex(List<StoredImage> items)
@@ -127,10 +127,10 @@ public static class ImageStore
     {
         try
         {
-            var g = Groups(true); var map = Catalog(true);
+            var g = Groups(true); var entries = Catalog(true);
             g.RemoveAll(x => x.Id == id); SaveGroups(g);
-            foreach (var i in map.Where(i => i.Group == id)) i.Group = string.Empty;
-            SaveIndex(map);
+            foreach (var i in entries.Where(i => i.Group == id)) i.Group = string.Empty;
+            SaveIndex(entries);
         }
         catch (Exception ex) { SettingsStore.Log(1, 1, "ImageStore.DeleteGroup: " + ex.Message); }
         Changed?.Invoke();
@@ -140,10 +140,10 @@ public static class ImageStore
     {
         try
         {
-            var map = Catalog(true);
-            var item = map.FirstOrDefault(i => i.Id == imageId); if (item == null) return;
+            var entries = Catalog(true);
+            var item = entries.FirstOrDefault(i => i.Id == imageId); if (item == null) return;
             if (item.Group == groupId) return;
-            item.Group = groupId; SaveIndex(map);
+            item.Group = groupId; SaveIndex(entries);
         }
         catch (Exception ex) { SettingsStore.Log(1, 1, "ImageStore.SetGroup: " + ex.Message); }
         Changed?.Invoke();
@@ -157,13 +157,13 @@ public static class ImageStore
     {
         try
         {
-            var map = Catalog(true);
-            if (map.Any(c => c.SourceId == recent.Id)) return;
+            var entries = Catalog(true);
+            if (entries.Any(c => c.SourceId == recent.Id)) return;
             Directory.CreateDirectory(CatalogDir);
             var id = Guid.NewGuid().ToString("N");
             File.Copy(recent.Path!, Path.Combine(CatalogDir, id + ".png"), true);
-            map.Add(new StoredImage { Id = id, Title = title, SourceId = recent.Id, Created = DateTime.Now });
-            SaveIndex(map);
+            entries.Add(new StoredImage { Id = id, Title = title, SourceId = recent.Id, Created = DateTime.Now });
+            SaveIndex(entries);
         }
         catch (Exception ex) { SettingsStore.Log(1, 1, "ImageStore.AddToCatalog: " + ex.Message); }
         Changed?.Invoke();
@@ -174,14 +174,14 @@ public static class ImageStore
     {
         try
         {
-            var map = Catalog(true);
+            var entries = Catalog(true);
             Directory.CreateDirectory(CatalogDir);
             var id = Guid.NewGuid().ToString("N");
             var enc = new PngBitmapEncoder();
             enc.Frames.Add(BitmapFrame.Create(img));
             using (var fs = File.Create(Path.Combine(CatalogDir, id + ".png"))) enc.Save(fs);
-            map.Add(new StoredImage { Id = id, Title = title, Group = group ?? string.Empty, Created = DateTime.Now });
-            SaveIndex(map);
+            entries.Add(new StoredImage { Id = id, Title = title, Group = group ?? string.Empty, Created = DateTime.Now });
+            SaveIndex(entries);
         }
         catch (Exception ex) { SettingsStore.Log(1, 1, "ImageStore.AddCatalogImage: " + ex.Message); }
         Changed?.Invoke();
@@ -191,9 +191,9 @@ public static class ImageStore
     {
         try
         {
-            var map = Catalog(true); var item = map.FirstOrDefault(c => c.Id == id); if (item == null) return;
+            var entries = Catalog(true); var item = entries.FirstOrDefault(c => c.Id == id); if (item == null) return;
             if (item.Title == title) return;
-            item.Title = title; SaveIndex(map);
+            item.Title = title; SaveIndex(entries);
         }
         catch (Exception ex) { SettingsStore.Log(1, 1, "ImageStore.Rename: " + ex.Message); }
     }
@@ -202,7 +202,7 @@ public static class ImageStore
     {
         try
         {
-            var map = Catalog(true); map.RemoveAll(c => c.Id == id); SaveIndex(map);
+            var entries = Catalog(true); entries.RemoveAll(c => c.Id == id); SaveIndex(entries);
             File.Delete(Path.Combine(CatalogDir, id + ".png"));
         }
         catch (Exception ex) { SettingsStore.Log(1, 1, "ImageStore.DeleteCatalog: " + ex.Message); }
