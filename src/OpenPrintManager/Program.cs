@@ -27,31 +27,31 @@ public static class Program
             Pts = [new Point(20, 20), new Point(170, 120)] },
           new Annotation.Shape { Kind = Annotation.ShapeKind.Mosaic, Level = 6, Blur = true,
             Pts = [new Point(200, 20), new Point(350, 120)] }];
-        T(20, 150, "Normal Segoe", false, false, false, "Segoe UI", 21);
-        T(20, 180, "Negrito itálico", true, true, false, "Segoe UI", 24);
-        T(280, 150, "Contorno", false, false, true, "Consolas", 28);
-        T(280, 190, "Times 32", true, false, true, "Times New Roman", 32);
-        T(20, 230, "Fundo solido", false, false, false, "Segoe UI", 24);
+        AddText(20, 150, "Normal Segoe", false, false, false, "Segoe UI", 21);
+        AddText(20, 180, "Negrito itálico", true, true, false, "Segoe UI", 24);
+        AddText(280, 150, "Contorno", false, false, true, "Consolas", 28);
+        AddText(280, 190, "Times 32", true, false, true, "Times New Roman", 32);
+        AddText(20, 230, "Fundo solido", false, false, false, "Segoe UI", 24);
         shapes[^1].Color = System.Windows.Media.Colors.Black;
         shapes[^1].Fill = System.Windows.Media.Color.FromArgb(255, 255, 235, 0);
-        T(280, 240, "Fundo translucido", false, false, false, "Segoe UI", 24);
+        AddText(280, 240, "Fundo translucido", false, false, false, "Segoe UI", 24);
         shapes[^1].Fill = System.Windows.Media.Color.FromArgb(128, 255, 255, 255);
-        A(Annotation.ArrowStyle.Taper, 30, 140, 220, 30, "");
-        A(Annotation.ArrowStyle.Wedge, 260, 140, 450, 30, "");
-        A(Annotation.ArrowStyle.Numbered, 50, 290, 220, 190, "1");
-        A(Annotation.ArrowStyle.Numbered, 280, 190, 450, 290, "12");
+        AddArrow(Annotation.ArrowStyle.Taper, 30, 140, 220, 30, "");
+        AddArrow(Annotation.ArrowStyle.Wedge, 260, 140, 450, 30, "");
+        AddArrow(Annotation.ArrowStyle.Numbered, 50, 290, 220, 190, "1");
+        AddArrow(Annotation.ArrowStyle.Numbered, 280, 190, 450, 290, "12");
         var rendered = Annotation.ShapeRenderer.Render(src, shapes);
         var enc = new System.Windows.Media.Imaging.PngBitmapEncoder();
         enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(rendered));
         using var fs = File.Create(path);
         enc.Save(fs);
         return;
-        void A(Annotation.ArrowStyle st, double x1, double y1, double x2, double y2, string t) => shapes.Add(new Annotation.Shape
+        void AddArrow(Annotation.ArrowStyle st, double x1, double y1, double x2, double y2, string t) => shapes.Add(new Annotation.Shape
         {
             Kind = Annotation.ShapeKind.Arrow, Color = System.Windows.Media.Colors.Red, Width = 3, Text = t, ArrowStyle = st,
             Pts = [new Point(x1, y1), new Point(x2, y2)],
         });
-        void T(double x, double y, string txt, bool b, bool i, bool o, string fam, double sz) => shapes.Add(new Annotation.Shape
+        void AddText(double x, double y, string txt, bool b, bool i, bool o, string fam, double sz) => shapes.Add(new Annotation.Shape
         {
             Kind = Annotation.ShapeKind.Text, Color = System.Windows.Media.Colors.Red, Text = txt,
             Bold = b, Italic = i, Outline = o, FontName = fam, PxSize = sz, Pts = [new Point(x, y)],
