@@ -1480,7 +1480,7 @@ public sealed partial class SnipWindow : Window
             : Math.Clamp(_histIdx + dir, 0, n - 1);
         _histIdx = idx;
         var e = _hist[idx];
-        _sel = Norm(e.Sel.A.X, e.Sel.A.Y, e.Sel.B.X, e.Sel.B.Y);
+        _sel = Norm(Math.Clamp(e.Sel.A.X, 0, _iw), Math.Clamp(e.Sel.A.Y, 0, _ih), Math.Clamp(e.Sel.B.X, 0, _iw), Math.Clamp(e.Sel.B.Y, 0, _ih));
         if (e.Dims == (_iw, _ih))
         {
             _shapes.Clear();
@@ -1499,7 +1499,7 @@ public sealed partial class SnipWindow : Window
         var (r, g, b) = PixelAt(x, y);
         var txt = ColorText(r, g, b, pad: false);
         try { System.Windows.Clipboard.SetText(txt); }
-        catch (Exception) { /* área de transferência indisponível */ }
+        catch (Exception) { SetAviso("Não foi possível acessar a área de transferência."); return; }
         SetAviso("Cor " + txt + " copiada. Use a tecla de colar para fixá-la.");
     }
 
