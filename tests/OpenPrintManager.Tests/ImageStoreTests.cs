@@ -31,8 +31,10 @@ public class ImageStoreTests : AppDataFolder
             Assert.True(File.Exists(item.Path));
             Assert.True(changes >= 1);
 
+            int before = changes;
             ImageStore.Rename(item.Id, "Renomeada");
             Assert.Equal("Renomeada", Assert.Single(ImageStore.Catalog()).Title);
+            Assert.Equal(before + 1, changes);
 
             ImageStore.DeleteCatalog(item.Id);
             Assert.Empty(ImageStore.Catalog());

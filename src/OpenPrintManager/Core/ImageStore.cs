@@ -196,6 +196,7 @@ public static class ImageStore
             item.Title = title; SaveIndex(entries);
         }
         catch (Exception ex) { SettingsStore.Log(1, 1, "ImageStore.Rename: " + ex.Message); }
+        Changed?.Invoke();
     }
 
     public static void DeleteCatalog(string id)
