@@ -1480,7 +1480,7 @@ public sealed partial class SnipWindow : Window
             : Math.Clamp(_histIdx + dir, 0, n - 1);
         _histIdx = idx;
         var e = _hist[idx];
-        _sel = Norm(Math.Clamp(e.Sel.A.X, 0, _iw), Math.Clamp(e.Sel.A.Y, 0, _ih), Math.Clamp(e.Sel.B.X, 0, _iw), Math.Clamp(e.Sel.B.Y, 0, _ih));
+        _sel = new Rect(Img(e.Sel.A), Img(e.Sel.B));
         if (e.Dims == (_iw, _ih))
         {
             _shapes.Clear();
